@@ -668,8 +668,8 @@ namespace JustDropItems
                     else if (unique.isTempItem) owner.inventory.GiveItemTemp(pickup.itemIndex, unique.decayValue);
                     else owner.inventory.GiveItemPermanent(pickup.itemIndex, 1);
 
-                    // Recycler marks come back only with shared recyclers.
-                    if (droplet.info.recycled && Settings.recycler.Value == RecyclerShareMode.Shared)
+                    // Recycler marks come back only in OncePerItem mode, the one that keeps them.
+                    if (droplet.info.recycled && Settings.recycler.Value == RecyclerMode.OncePerItem)
                         Recycling.AddItemMarks(owner, pickup.itemIndex, 1);
                     // Printed marks come back whatever the recycler mode.
                     if (droplet.info.duplicated)
@@ -682,7 +682,7 @@ namespace JustDropItems
                     if (owner.inventory.currentEquipmentIndex == EquipmentIndex.None)
                     {
                         owner.inventory.SetEquipmentIndex(pickup.equipmentIndex, false);
-                        if (droplet.info.recycled && Settings.recycler.Value == RecyclerShareMode.Shared)
+                        if (droplet.info.recycled && Settings.recycler.Value == RecyclerMode.OncePerItem)
                             Recycling.MarkEquipment(owner, pickup.equipmentIndex);
                     }
                     else

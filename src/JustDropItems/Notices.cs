@@ -47,7 +47,7 @@ namespace JustDropItems
         // A name starting with the survivor marker is a language token for the survivor's name.
         static string Player(string name)
         {
-            if (!string.IsNullOrEmpty(name) && name.StartsWith(SurvivorMarker))
+            if (!string.IsNullOrEmpty(name) && name.StartsWith(SurvivorMarker, StringComparison.Ordinal))
                 name = Language.GetString(name.Substring(SurvivorMarker.Length));
 
             // Escaped so a player name can't inject rich-text tags into chat.
