@@ -151,7 +151,12 @@ namespace JustDropItems.Example
             {
                 case "join": Join(w[1], remote: true); break;
                 case "leave": Object.Destroy(User(w[1]).gameObject); break;
-                case "give": Give(Player(w[1]), w[2], Int(w, 3, 1), w.Count > 4 ? w[4] : w.Count > 3 && !int.TryParse(w[3], out _) ? w[3] : "permanent"); break;
+                case "give":
+                    {
+                        bool counted = w.Count > 3 && float.TryParse(w[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float count);
+                        Give(Player(w[1]), w[2], counted ? float.Parse(w[3], CultureInfo.InvariantCulture) : 1f, w.Count > (counted ? 4 : 3) ? w[counted ? 4 : 3] : "permanent");
+                        break;
+                    }
                 case "equip":
                     {
                         var location = new EquipmentLocation { slot = (uint)Int(w, 3, 0), set = (uint)Int(w, 4, 0) };
@@ -216,14 +221,16 @@ namespace JustDropItems.Example
             }
         }
 
-        void Give(CharacterMaster to, string name, int count, string kind)
+        // Temporary copies may be given as a part of one (0.5); the other kinds count whole copies.
+        void Give(CharacterMaster to, string name, float amount, string kind)
         {
             ItemIndex item = Item(name);
             if (item == ItemIndex.None) throw new ArgumentException("No item " + name);
+            int count = (int)amount;
             switch (kind.ToLowerInvariant())
             {
                 case "ethereal": to.inventory.GiveItemRented(item, count); break;
-                case "temporary": to.inventory.GiveItemTemp(item, count); break;
+                case "temporary": to.inventory.GiveItemTemp(item, amount); break;
                 case "shared": to.inventory.GiveItemChanneled(item, count); break;
                 default: to.inventory.GiveItemPermanent(item, count); break;
             }
