@@ -4,6 +4,14 @@ namespace JustDropItems.Tests
 {
     public class PadTests
     {
+        // The player the give prompt names: "Give Soldier's Syringe(2) to NAME | LB/RB player ...".
+        static string Recipient(string ui)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(ui, @"text: Give Soldier's Syringe\(2\) to (\S+) \| LB/RB player  ·  A give  ·  B cancel");
+            Assert.True(m.Success, ui);
+            return m.Groups[1].Value;
+        }
+
         public PadTests() => Game.Fresh();
 
         [Fact]
@@ -23,10 +31,13 @@ namespace JustDropItems.Tests
             Assert.Contains("chat: Me dropped Paul's Goat Hoof(8)", Game.Run("pad Y", "frames 5"));
 
             Game.Run("give Me Syringe 4", "frames 2", "select Me Syringe", "pad RB", "pad X");
-            Assert.Contains("text: Give Soldier's Syringe(2) to Nia | LB/RB player  ·  A give  ·  B cancel", Game.Run("ui"));
-            Assert.Contains("to Ola", Game.Run("pad RB", "ui"));
-            Assert.Contains("chat: Me gave Soldier's Syringe(2) to Ola", Game.Run("pad A", "frames 60"));
-            Assert.Equal(2, Game.Count("Ola", "Syringe"));
+            string first = Recipient(Game.Run("ui"));
+            string next = Recipient(Game.Run("pad RB", "ui"));
+            Assert.NotEqual(first, next);
+            Assert.Equal(first, Recipient(Game.Run("pad LB", "ui")));
+            int before = Game.Count(first, "Syringe");
+            Assert.Contains($"chat: Me gave Soldier's Syringe(2) to {first}", Game.Run("pad A", "frames 60"));
+            Assert.Equal(before + 2, Game.Count(first, "Syringe"));
             Assert.Contains("text: LB/RB amount", Game.Run("pad X", "pad B", "ui"));
 
             // Rebinding changes what acts and what the hints name; off, the pad does nothing.
