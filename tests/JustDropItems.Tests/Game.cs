@@ -52,6 +52,7 @@ namespace JustDropItems.Tests
                 inv.RemoveItemPermanent(item, 1000);
                 inv.RemoveItemRented(item, 1000);
                 inv.RemoveItemTemp(item, 1000f);
+                inv.GiveItemChanneled(item, -1000);
             }
         }
 

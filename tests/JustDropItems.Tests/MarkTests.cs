@@ -104,7 +104,6 @@ namespace JustDropItems.Tests
             ledger.Add(me, hoof, 2);
             ledger.Reset();
             Assert.Equal(0, ledger.Take(me, hoof, 10, 10));
-            me.inventory.GiveItemChanneled(hoof, -1);
         }
     }
 }
