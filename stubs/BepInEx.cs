@@ -29,7 +29,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata;
         public string Location;
     }
 
@@ -43,7 +42,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }

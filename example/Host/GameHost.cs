@@ -93,7 +93,7 @@ namespace JustDropItems.Example
             user.master = master;
             user.isLocalPlayer = !remote;
             // On a client the host holds the connections; here only the host's own are made.
-            if (!client) user.connectionToClient = new NetworkConnection(name, remote ? null : localClient);
+            if (!client) user.connectionToClient = new NetworkConnection(remote ? null : localClient);
             master.playerCharacterMasterController.networkUser = user;
             if (!remote) localUser.currentNetworkUser = user;
             players[name] = master;
@@ -154,7 +154,8 @@ namespace JustDropItems.Example
                 case "give":
                     {
                         bool counted = w.Count > 3 && float.TryParse(w[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float count);
-                        Give(Player(w[1]), w[2], counted ? float.Parse(w[3], CultureInfo.InvariantCulture) : 1f, w.Count > (counted ? 4 : 3) ? w[counted ? 4 : 3] : "permanent");
+                        int kind = counted ? 4 : 3;
+                        Give(Player(w[1]), w[2], counted ? count : 1f, w.Count > kind ? w[kind] : "permanent");
                         break;
                     }
                 case "equip":

@@ -149,7 +149,7 @@ namespace RoR2
         Language(string name) { this.name = name; }
 
         public readonly string name;
-        public bool stringsLoaded { get; private set; }
+        bool stringsLoaded;
         public static Language currentLanguage { get; private set; }
         public static string currentLanguageName => currentLanguage?.name ?? string.Empty;
         public static IEnumerable<Language> GetAllLanguages() => languages.Values;

@@ -20,11 +20,10 @@ namespace RoR2
 
     public class Run : MonoBehaviour
     {
-        public static Run instance { get; private set; }
         public static event Action<Run> onRunStartGlobal, onRunDestroyGlobal;
 
-        void OnEnable() { instance = this; onRunStartGlobal?.Invoke(this); }
-        void OnDisable() { onRunDestroyGlobal?.Invoke(this); if (instance == this) instance = null; }
+        void OnEnable() => onRunStartGlobal?.Invoke(this);
+        void OnDisable() => onRunDestroyGlobal?.Invoke(this);
     }
 
     public class Stage : MonoBehaviour
@@ -91,7 +90,6 @@ namespace RoR2
         public List<string> userArgs;
         public NetworkUser sender;
         public string commandName;
-        public int Count => userArgs.Count;
     }
 
     public class Console : MonoBehaviour
@@ -313,8 +311,6 @@ namespace RoR2.Networking
         public static event Action onStopClientGlobal, onStopServerGlobal;
 
         public static void StartClient(NetworkClient client) => onStartClientGlobal?.Invoke(client);
-        public static void StopClient() => onStopClientGlobal?.Invoke();
-        public static void StopServer() => onStopServerGlobal?.Invoke();
     }
 }
 

@@ -113,7 +113,6 @@ namespace RoR2
         public string baseNameToken;
         public HurtBox mainHurtBox;
         public VehicleSeat currentVehicle;
-        public readonly List<PickupClass> pickups = new List<PickupClass>();
 
         public Vector3 footPosition => transform.position;
         public Vector3 corePosition => transform.position + Vector3.up;
@@ -121,8 +120,8 @@ namespace RoR2
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public NetworkIdentity networkIdentity => GetComponent<NetworkIdentity>();
 
-        // The game plays its pickup sound and flash here; the stand-in keeps which kind it was.
-        public void OnPickup(PickupClass pickupClass) => pickups.Add(pickupClass);
+        // The game plays its pickup sound and flash here, which the stand-in does not rebuild.
+        public void OnPickup(PickupClass pickupClass) { }
     }
 
     public class CharacterMaster : MonoBehaviour

@@ -113,10 +113,7 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {
@@ -144,7 +141,6 @@ namespace UnityEngine
             components.Add(transform);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy => activeSelfField && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 

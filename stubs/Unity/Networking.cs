@@ -111,8 +111,6 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
-        public NetworkConnection conn;
         public NetworkReader reader;
 
         public T ReadMessage<T>() where T : MessageBase, new()
@@ -130,10 +128,10 @@ namespace UnityEngine.Networking
         readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
 
-        internal void Receive(NetworkConnection conn, short msgType, byte[] bytes)
+        internal void Receive(short msgType, byte[] bytes)
         {
             if (handlers.TryGetValue(msgType, out NetworkMessageDelegate handler))
-                handler(new NetworkMessage { msgType = msgType, conn = conn, reader = new NetworkReader(bytes) });
+                handler(new NetworkMessage { reader = new NetworkReader(bytes) });
         }
     }
 
@@ -141,22 +139,17 @@ namespace UnityEngine.Networking
     // a remote player's keeps what was sent, since that player is not in this process.
     public class NetworkConnection
     {
-        public readonly string address;
         public readonly NetworkClient localClient;
         public readonly List<(short msgType, byte[] bytes)> sent = new List<(short, byte[])>();
 
-        public NetworkConnection(string address, NetworkClient localClient = null)
-        {
-            this.address = address;
-            this.localClient = localClient;
-        }
+        public NetworkConnection(NetworkClient localClient = null) { this.localClient = localClient; }
 
         public bool Send(short msgType, MessageBase message)
         {
             var writer = new NetworkWriter();
             message.Serialize(writer);
             byte[] bytes = writer.ToArray();
-            if (localClient != null) localClient.Receive(this, msgType, bytes);
+            if (localClient != null) localClient.Receive(msgType, bytes);
             else sent.Add((msgType, bytes));
             return true;
         }
