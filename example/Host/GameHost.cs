@@ -153,7 +153,8 @@ namespace JustDropItems.Example
                 case "leave": Object.Destroy(User(w[1]).gameObject); break;
                 case "give":
                     {
-                        bool counted = w.Count > 3 && float.TryParse(w[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float count);
+                        float count = 0f;
+                        bool counted = w.Count > 3 && float.TryParse(w[3], NumberStyles.Float, CultureInfo.InvariantCulture, out count);
                         int kind = counted ? 4 : 3;
                         Give(Player(w[1]), w[2], counted ? count : 1f, w.Count > kind ? w[kind] : "permanent");
                         break;
