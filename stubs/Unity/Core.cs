@@ -99,7 +99,6 @@ namespace UnityEngine
             for (Type t = component.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.Name == "<gameObject>k__BackingField" || f.Name == "parentField") continue;
                     object value = f.GetValue(component);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(component, mapped);
                     else if (value is Object[] array && array.Any(e => e is not null && map.ContainsKey(e)))
