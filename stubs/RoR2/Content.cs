@@ -15,7 +15,7 @@ namespace RoR2
         Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss, Hallowed, MeldObj, Lunar2, FoodTier
     }
 
-    public enum ItemTag { Any, Damage, Healing, Utility, WorldUnique }
+    public enum ItemTag { WorldUnique = 4 }
 
     public class ItemDef : ScriptableObject
     {

@@ -83,7 +83,7 @@ namespace RoR2
     }
 
     [Flags]
-    public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4 }
+    public enum ConVarFlags { None = 0, ExecuteOnServer = 1 }
 
     public struct ConCommandArgs
     {

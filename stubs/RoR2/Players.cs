@@ -108,7 +108,7 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
-        public enum PickupClass { None, Normal, Temporary }
+        public enum PickupClass { Normal, Temporary }
         public CharacterMaster master;
         public string baseNameToken;
         public HurtBox mainHurtBox;

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1 }
 }
 
 namespace UnityEngine
