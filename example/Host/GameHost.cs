@@ -32,6 +32,7 @@ namespace JustDropItems.Example
         readonly LocalUser localUser;
         readonly NetworkClient localClient = new NetworkClient();
         GameObject run, scoreboard, hovered;
+        HUD hud;
         int chatShown, serverShown;
 
         public BaseUnityPlugin Plugin { get; }
@@ -71,7 +72,8 @@ namespace JustDropItems.Example
 
             scoreboard = new GameObject("Scoreboard", typeof(RectTransform), typeof(Canvas), typeof(ScoreboardController));
             var hudPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/UI/HUDSimple.prefab").WaitForCompletion();
-            Object.Instantiate(hudPrefab).GetComponent<HUD>().SetTarget(players[LocalName]);
+            hud = Object.Instantiate(hudPrefab).GetComponent<HUD>();
+            hud.SetTarget(players[LocalName]);
             Frame();
         }
 
@@ -104,6 +106,8 @@ namespace JustDropItems.Example
             => players.TryGetValue(name, out CharacterMaster m) ? m : throw new ArgumentException("No player " + name);
 
         NetworkUser User(string name) => Player(name).playerCharacterMasterController.networkUser;
+
+        CharacterBody Body(string name) => Player(name).GetBody() is CharacterBody body && body ? body : throw new ArgumentException(name + " has no body");
 
         static ItemIndex Item(string name)
         {
@@ -170,15 +174,24 @@ namespace JustDropItems.Example
                 case "kill": Player(w[1]).TrueKill(); break;
                 case "revive": if (!Player(w[1]).GetBody()) Player(w[1]).SpawnBody(Player(w[1]).deathFootPosition); break;
                 case "spawn": Spawn(w); break;
-                case "pickup":
+                case "pickup": Ground(Int(w, 2, 1)).AttemptGrant(Body(w[1])); break;
+                case "recycle":
                     {
-                        var pickup = Ground(Int(w, 2, 1));
-                        CharacterBody body = Player(w[1]).GetBody();
-                        if (!body) throw new ArgumentException(w[1] + " has no body");
-                        pickup.AttemptGrant(body);
+                        GenericPickupController pickup = Ground(Int(w, 1, 1));
+                        bool before = pickup.Recycled;
+                        output.WriteLine(Recycler.Reroll(pickup) ? "Rerolled." : before ? "The recycler refuses: it was rerolled before." : "The recycler refuses: there is nothing of its tier to reroll it into.");
                         break;
                     }
-                case "recycle": output.WriteLine(Recycler.Reroll(Ground(Int(w, 1, 1))) ? "Rerolled." : "The recycler refuses: it was rerolled before."); break;
+                case "seat": Body(w[1]).currentVehicle = new GameObject("Seat").AddComponent<VehicleSeat>(); break;
+                case "unseat": if (Body(w[1]).currentVehicle) Object.Destroy(Body(w[1]).currentVehicle.gameObject); break;
+                case "grant":
+                    // What another plugin does when it hands items over outside the pickup path.
+                    for (int i = Int(w, 3, 1); i > 0; i--)
+                    {
+                        Give(Player(w[1]), w[2], 1f, "permanent");
+                        Api.ItemGranted(Player(w[1]), Item(w[2]), w.Contains("recycled"), w.Contains("printed"));
+                    }
+                    break;
                 case "frames": for (int i = Int(w, 1, 1); i > 0; i--) Frame(); break;
                 case "stage": new GameObject("SceneExit").AddComponent<SceneExitController>().Begin(); break;
                 case "end":
@@ -284,16 +297,18 @@ namespace JustDropItems.Example
                 }
         }
 
-        // An icon on the player's scoreboard strip: an item, or the current or alternate equipment.
+        ScoreboardStrip Strip(string owner)
+            => scoreboard.GetComponentsInChildren<ScoreboardStrip>().FirstOrDefault(s => s.master == Player(owner)) ?? throw new ArgumentException("No strip for " + owner);
+
+        // An icon on the player's scoreboard strip, or on the local player's HUD ("hud"): an item, or the current or alternate equipment.
         GameObject Icon(string owner, string what)
         {
-            CharacterMaster master = Player(owner);
-            ScoreboardStrip strip = scoreboard.GetComponentsInChildren<ScoreboardStrip>().FirstOrDefault(s => s.master == master)
-                ?? throw new ArgumentException("No strip for " + owner);
-            if (what.Equals("equipment", StringComparison.OrdinalIgnoreCase)) return strip.equipmentIcons[0].gameObject;
-            if (what.Equals("alternate", StringComparison.OrdinalIgnoreCase)) return strip.equipmentIcons[1].gameObject;
+            bool onHud = owner.Equals("hud", StringComparison.OrdinalIgnoreCase);
+            EquipmentIcon[] equipment = onHud ? hud.equipmentIcons : Strip(owner).equipmentIcons;
+            if (what.Equals("equipment", StringComparison.OrdinalIgnoreCase)) return equipment[0].gameObject;
+            if (what.Equals("alternate", StringComparison.OrdinalIgnoreCase)) return equipment[1].gameObject;
             ItemIndex item = Item(what);
-            return strip.itemInventoryDisplay.GetComponentsInChildren<ItemIcon>().FirstOrDefault(i => i.itemIndex == item)?.gameObject
+            return (onHud ? hud.itemInventoryDisplay : Strip(owner).itemInventoryDisplay).GetComponentsInChildren<ItemIcon>().FirstOrDefault(i => i.itemIndex == item)?.gameObject
                 ?? throw new ArgumentException($"{owner} has no {what} icon");
         }
 
@@ -329,9 +344,11 @@ namespace JustDropItems.Example
         void Drag(string onto)
         {
             if (!hovered) throw new ArgumentException("Nothing hovered");
+            // "own" is the item bar beside the hovered icon: its scoreboard strip's, or the HUD's.
+            ScoreboardStrip own = hovered.GetComponentInParent<ScoreboardStrip>();
             GameObject target = onto == "out" ? null
-                : onto == "own" ? hovered.GetComponentInParent<ScoreboardStrip>().itemInventoryDisplay.gameObject
-                : scoreboard.GetComponentsInChildren<ScoreboardStrip>().First(s => s.master == Player(onto)).itemInventoryDisplay.gameObject;
+                : onto == "hud" || onto == "own" && !own ? hud.itemInventoryDisplay.gameObject
+                : (onto == "own" ? own : Strip(onto)).itemInventoryDisplay.gameObject;
             GameObject source = hovered;
             ExecuteEvents.Execute(source, Pointer(source), ExecuteEvents.beginDragHandler);
             ExecuteEvents.Execute(source, Pointer(target), ExecuteEvents.dragHandler);
