@@ -741,8 +741,8 @@ namespace JustDropItems
                 loadoutPanelColor = found.color;
                 Stretch(loadoutPanel.rectTransform);
 
-                // Behind the text, in front of the game panel.
-                loadoutPanel.transform.SetSiblingIndex(panelGroup ? panelGroup.transform.GetSiblingIndex() + 1 : 0);
+                // Behind the text, in front of the game panel or the plain background.
+                loadoutPanel.transform.SetSiblingIndex((panelGroup ? panelGroup.transform : background.transform).GetSiblingIndex() + 1);
             }
             catch (Exception e)
             {

@@ -61,12 +61,13 @@ namespace JustDropItems
         }
 
         /// <summary>
-        /// Closing the inventory must not leave an amount, popup or drag ghost behind for the next
-        /// opening.
+        /// Closing the inventory must not leave an amount, popup, drag or drag ghost behind for the
+        /// next opening: the drag's end event never reaches a disabled icon.
         /// </summary>
         private void OnDisable()
         {
             hovered = false;
+            dragging = false;
             ResetAmount();
             EndGhost();
         }

@@ -1,4 +1,8 @@
+using System.Linq;
 using RoR2;
+using RoR2.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace JustDropItems.Tests
@@ -91,6 +95,13 @@ namespace JustDropItems.Tests
             Assert.Equal(1, Game.Count("Me", "Syringe"));
             Game.Run("set \"1. Controls\" DragOutToDrop false", "hover Me Syringe", "drag out", "frames 5");
             Assert.Equal(1, Game.Count("Me", "Syringe"));
+            // Closing the scoreboard mid-drag ends the drag, so the icon clicks again when it reopens.
+            GameObject scoreboard = GameObject.Find("Scoreboard");
+            GameObject icon = scoreboard.GetComponentsInChildren<ItemIcon>().First(i => i.GetComponentInParent<ScoreboardStrip>().master == Game.Master("Me")).gameObject;
+            ExecuteEvents.Execute(icon, new PointerEventData(), ExecuteEvents.beginDragHandler);
+            scoreboard.SetActive(false);
+            scoreboard.SetActive(true);
+            Assert.Contains("chat: Me dropped Soldier's Syringe", Game.Run("hover Me Syringe", "click", "frames 5"));
         }
     }
 }
