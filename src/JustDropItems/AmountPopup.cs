@@ -277,7 +277,7 @@ namespace JustDropItems
 
             // When max cuts the stack, a small grey note after the numbers gives the stack's total.
             var note = truncated
-                ? " <size=70%><color=#8C8C8C>" + Language.GetStringFormatted("JUSTDROP_OF_STACK", model.Total) + "</color></size>"
+                ? " <size=70%><color=#8C8C8C>" + Language.GetStringFormatted(Tokens.OfStack, model.Total) + "</color></size>"
                 : string.Empty;
             numbers.text = $"{amount} / {max}{note}";
 

@@ -147,7 +147,7 @@ namespace JustDropItems
         }
 
         // What travels on the wire: the display name, or the body's name token marked
-        // with \u0001 so the other side can resolve it in its own language.
+        // with the survivor marker so the other side can resolve it in its own language.
         internal static string NetName(CharacterMaster m)
         {
             if (!m || !m.playerCharacterMasterController)
@@ -158,7 +158,7 @@ namespace JustDropItems
                 return name;
 
             var baseBody = m.bodyPrefab ? m.bodyPrefab.GetComponent<CharacterBody>() : null;
-            return baseBody ? "\u0001" + baseBody.baseNameToken : "Player";
+            return baseBody ? Notices.SurvivorMarker + baseBody.baseNameToken : "Player";
         }
 
         internal static string NameOf(NetworkUser user)

@@ -26,10 +26,10 @@ namespace JustDropItems
             bool stole = !string.IsNullOrEmpty(owner) && owner != actor;
 
             if (type == Net.NoticeType.Dropped)
-                return stole ? Language.GetStringFormatted("JUSTDROP_DROPPED_FROM", a, what, Player(owner))
-                             : Language.GetStringFormatted("JUSTDROP_DROPPED", a, what);
-            return stole ? Language.GetStringFormatted("JUSTDROP_GAVE_FROM", a, what, Player(owner), Player(recipient))
-                         : Language.GetStringFormatted("JUSTDROP_GAVE", a, what, Player(recipient));
+                return stole ? Language.GetStringFormatted(Tokens.DroppedFrom, a, what, Player(owner))
+                             : Language.GetStringFormatted(Tokens.Dropped, a, what);
+            return stole ? Language.GetStringFormatted(Tokens.GaveFrom, a, what, Player(owner), Player(recipient))
+                         : Language.GetStringFormatted(Tokens.Gave, a, what, Player(recipient));
         }
 
         internal static string FormatReject(Tokens.Reject reason, Net.Target target, int index, string name)

@@ -142,7 +142,7 @@ namespace JustDropItems
             if (Net.HostMissing && !hostMissingShown)
             {
                 hostMissingShown = true;
-                Chat.AddMessage("<color=#FF8282>" + Language.GetString("JUSTDROP_NO_HOST") + "</color>");
+                Chat.AddMessage("<color=#FF8282>" + Language.GetString(Tokens.NoHost) + "</color>");
             }
             return false;
         }
@@ -351,13 +351,13 @@ namespace JustDropItems
             if (packed == hintButtons && lang == hintLanguage) return;
             hintButtons = packed;
             hintLanguage = lang;
-            hintItem = "<size=85%><color=#B4B4B4>" + RoR2.Language.GetStringFormatted("JUSTDROP_PAD_HINT",
+            hintItem = "<size=85%><color=#B4B4B4>" + RoR2.Language.GetStringFormatted(Tokens.PadHint,
                 Button(Settings.padLess.Value), Button(Settings.padMore.Value),
                 Button(Settings.padDrop.Value), Button(Settings.padDropAll.Value),
                 Button(Settings.padGive.Value)) + "</color></size>";
-            hintEquipment = "<size=85%><color=#B4B4B4>" + RoR2.Language.GetStringFormatted("JUSTDROP_PAD_HINT_EQUIPMENT",
+            hintEquipment = "<size=85%><color=#B4B4B4>" + RoR2.Language.GetStringFormatted(Tokens.PadHintEquipment,
                 Button(Settings.padDrop.Value), Button(Settings.padGive.Value)) + "</color></size>";
-            hintGive = "\n<size=85%><color=#B4B4B4>" + RoR2.Language.GetStringFormatted("JUSTDROP_PAD_GIVE_HINT",
+            hintGive = "\n<size=85%><color=#B4B4B4>" + RoR2.Language.GetStringFormatted(Tokens.PadGiveHint,
                 Button(Settings.padLess.Value), Button(Settings.padMore.Value),
                 Button(Settings.padDrop.Value), Button(Settings.padCancel.Value)) + "</color></size>";
         }
@@ -379,7 +379,7 @@ namespace JustDropItems
                 List<CharacterMaster> all = Recipients(owner);
                 string text;
                 if (all.Count == 0)
-                    text = Language.GetString("JUSTDROP_PAD_NO_PLAYERS");
+                    text = Language.GetString(Tokens.PadNoPlayers);
                 else
                 {
                     CharacterMaster to = all[Mathf.Clamp(recipient, 0, all.Count - 1)];
@@ -391,7 +391,7 @@ namespace JustDropItems
                         : Notices.ItemName((ItemIndex)Index, amount > 1 ? "(" + amount + ")" : string.Empty);
                     // Names are escaped so rich-text tags in them show as plain text.
                     string who = Util.EscapeRichTextForTextMeshPro(Notices.LocalName(to));
-                    text = Language.GetStringFormatted("JUSTDROP_PAD_GIVE_TO", what, "<color=#AAE6F0>" + who + "</color>");
+                    text = Language.GetStringFormatted(Tokens.PadGiveTo, what, "<color=#AAE6F0>" + who + "</color>");
                 }
                 if (showHints) text += hintGive;
                 AmountPopup.ShowText(this, anchor, text);
