@@ -91,8 +91,8 @@ namespace JustDropItems
         static RectTransform[] crosses = new RectTransform[4];
         static Image background;
         static Image frame;
-        static Image loadoutPanel;
-        static Color loadoutPanelColor;
+        static Image hudFrame;
+        static Color hudFrameColor;
         static CanvasGroup panelGroup;
         static readonly Color panelColor = new Color(0.1f, 0.1f, 0.12f);
         static readonly Color frameColor = new Color(0.55f, 0.55f, 0.6f);
@@ -361,13 +361,13 @@ namespace JustDropItems
         {
             // The HUD frame keeps its own tint, its alpha scaled by the opacity.
             var opacity = Settings.popupOpacity.Value;
-            if (loadoutPanel)
+            if (hudFrame)
             {
-                var c = loadoutPanelColor;
+                var c = hudFrameColor;
                 // The alpha is scaled from the stored HUD colour, not from the image's current
                 // one, so opening the window many times does not compound the fade.
                 c.a *= opacity;
-                loadoutPanel.color = c;
+                hudFrame.color = c;
             }
             if (panelGroup)
             {
@@ -484,9 +484,9 @@ namespace JustDropItems
                 // This takes the first colour of 6 to 8 hex digits in the style's opening tag. No
                 // style sheet, no style, no match or any exception keeps the fallback.
                 var m = s != null ? System.Text.RegularExpressions.Regex.Match(s.styleOpeningDefinition, "#([0-9A-Fa-f]{6,8})") : System.Text.RegularExpressions.Match.Empty;
-                if (m.Success && ColorUtility.TryParseHtmlString("#" + m.Groups[1].Value, out var hex))
+                if (m.Success && ColorUtility.TryParseHtmlString("#" + m.Groups[1].Value, out var color))
                 {
-                    return hex;
+                    return color;
                 }
             }
             catch (Exception e)
@@ -687,11 +687,11 @@ namespace JustDropItems
                     {
                         // The border and name tests skip plain sprites that have no frame to
                         // stretch.
-                        var here = im.sprite && im.sprite.border != Vector4.zero && im.sprite.name != "UISprite";
+                        var framed = im.sprite && im.sprite.border != Vector4.zero && im.sprite.name != "UISprite";
                         report.Append($"\n  {t.name}: sprite {(im.sprite ? im.sprite.name : "none")} border {(im.sprite ? im.sprite.border.ToString() : "-")} " +
                             $"{im.type}, colour #{ColorUtility.ToHtmlStringRGBA(im.color)}, ppu x{im.pixelsPerUnitMultiplier}, " +
                             $"material {(im.material && im.material != im.defaultMaterial ? im.material.name : "default")}");
-                        if (here && !found)
+                        if (framed && !found)
                         {
                             found = im;
                             report.Append("  <- used");
@@ -725,24 +725,24 @@ namespace JustDropItems
                     return;
                 }
 
-                loadoutPanel = NewImage("HudFrame", rootRt);
-                loadoutPanel.sprite = found.sprite;
+                hudFrame = NewImage("HudFrame", rootRt);
+                hudFrame.sprite = found.sprite;
 
                 // A simple sprite is drawn sliced so its border holds.
-                loadoutPanel.type = found.type == Image.Type.Simple ? Image.Type.Sliced : found.type;
-                loadoutPanel.fillCenter = found.fillCenter;
-                loadoutPanel.pixelsPerUnitMultiplier = found.pixelsPerUnitMultiplier;
+                hudFrame.type = found.type == Image.Type.Simple ? Image.Type.Sliced : found.type;
+                hudFrame.fillCenter = found.fillCenter;
+                hudFrame.pixelsPerUnitMultiplier = found.pixelsPerUnitMultiplier;
                 if (found.material && found.material != found.defaultMaterial)
                 {
-                    loadoutPanel.material = found.material;
+                    hudFrame.material = found.material;
                 }
 
                 // The frame keeps the HUD's colour; ApplyBackground scales its alpha.
-                loadoutPanelColor = found.color;
-                Stretch(loadoutPanel.rectTransform);
+                hudFrameColor = found.color;
+                Stretch(hudFrame.rectTransform);
 
                 // Behind the text, in front of the game panel or the plain background.
-                loadoutPanel.transform.SetSiblingIndex((panelGroup ? panelGroup.transform : background.transform).GetSiblingIndex() + 1);
+                hudFrame.transform.SetSiblingIndex((panelGroup ? panelGroup.transform : background.transform).GetSiblingIndex() + 1);
             }
             catch (Exception e)
             {

@@ -376,10 +376,10 @@ namespace JustDropItems
                 // With more than one equipment set, the other set's slot counts as the alternate;
                 // otherwise the next slot does. If that location does not hold this equipment, the
                 // search falls through to the current slot and then to every slot and set.
-                var left = inv.accessibleEquipmentSetCount > 1 ? inv.nextSetEquipmentLocation : inv.nextSlotEquipmentLocation;
-                if (inv.IsEquipmentLocationInBounds(ref left) && inv.GetEquipmentIndex(ref left) == equipment)
+                var other = inv.accessibleEquipmentSetCount > 1 ? inv.nextSetEquipmentLocation : inv.nextSlotEquipmentLocation;
+                if (inv.IsEquipmentLocationInBounds(ref other) && inv.GetEquipmentIndex(ref other) == equipment)
                 {
-                    inv.SetEquipmentIndex(EquipmentIndex.None, ref left);
+                    inv.SetEquipmentIndex(EquipmentIndex.None, ref other);
                     return true;
                 }
             }

@@ -33,12 +33,12 @@ namespace JustDropItems
                 canvas.additionalShaderChannels |= AdditionalCanvasShaderChannels.TexCoord1 | channels;
             }
 
-            Canvas source_canvas = RootCanvas(source);
-            if (source_canvas)
+            Canvas sourceCanvas = RootCanvas(source);
+            if (sourceCanvas)
             {
                 // Copied on every call so popups scale with the HUD as it changes.
-                canvas.scaleFactor = source_canvas.scaleFactor;
-                SetLayer(canvas.transform, source_canvas.gameObject.layer);
+                canvas.scaleFactor = sourceCanvas.scaleFactor;
+                SetLayer(canvas.transform, sourceCanvas.gameObject.layer);
             }
 
             return (RectTransform)canvas.transform;

@@ -111,13 +111,13 @@ internal static class Recycling
             if (Settings.recycler.Value != RecyclerMode.OncePerItem) return;
             // Take comes before Mark. If both are the same equipment, the old mark moves to the
             // ground pickup and the new one survives. The reverse order would remove the new mark.
-            bool flag = rerolled.Take(master, dropped);
+            bool droppedMarked = rerolled.Take(master, dropped);
             if (wasRecycled) rerolled.Mark(master, issued);
             // The ground pickup inherits the old equipment's mark, so swapping it out does not
             // clear a reroll.
-            self.NetworkRecycled = flag;
+            self.NetworkRecycled = droppedMarked;
             if (Log.Verbose) Log.Info($"Marks: swapped equipment for {Exchange.NameOf(master)}" +
-                (wasRecycled ? " (picked one rerolled)" : "") + (flag ? " (dropped one rerolled)" : ""));
+                (wasRecycled ? " (picked one rerolled)" : "") + (droppedMarked ? " (dropped one rerolled)" : ""));
         }
         catch (Exception e)
         {

@@ -297,11 +297,11 @@ namespace JustDropItems
                 return string.Empty;
             // Letters in any script count, and lower-casing is culture-invariant, so e.g. "Captain
             // Defense-Matrix" and "CaptainDefenseMatrix" both give "captaindefensematrix".
-            var sb = new List<char>(s.Length);
+            var letters = new List<char>(s.Length);
             foreach (char c in s)
                 if (char.IsLetterOrDigit(c))
-                    sb.Add(char.ToLowerInvariant(c));
-            return new string(sb.ToArray());
+                    letters.Add(char.ToLowerInvariant(c));
+            return new string(letters.ToArray());
         }
 
         /// <summary>

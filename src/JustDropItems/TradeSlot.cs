@@ -44,7 +44,7 @@ namespace JustDropItems
         // Controller input: the stick drives this slot while padSelected; hover is mouse-only.
         internal bool padSelected;
         private bool giving;
-        private int recipient;
+        private int recipientIndex;
         private static readonly List<CharacterMaster> recipients = new List<CharacterMaster>();
 
         internal static void ResetNotices() => hostMissingShown = false;
@@ -247,7 +247,7 @@ namespace JustDropItems
                 List<CharacterMaster> all = Recipients(owner);
                 // Adding Count keeps the sum non-negative before the modulo. At recipient 0 with
                 // three players, a step of -1 gives (0 - 1 + 3) % 3 = 2, the last player.
-                if (all.Count > 0) recipient = (recipient + dir + all.Count) % all.Count;
+                if (all.Count > 0) recipientIndex = (recipientIndex + dir + all.Count) % all.Count;
                 return;
             }
             if (isEquipment || Time.unscaledTime < pauseUntil) return;
@@ -268,7 +268,7 @@ namespace JustDropItems
                 if (list.Count == 0) return;
                 // Players can leave between a stick step and the confirm, so the stored position
                 // is clamped to the current list.
-                CharacterMaster to = list[Mathf.Clamp(recipient, 0, list.Count - 1)];
+                CharacterMaster to = list[Mathf.Clamp(recipientIndex, 0, list.Count - 1)];
                 Net.RequestGive(owner, isEquipment ? EquipmentTarget : Net.Target.Item,
                     Index, isEquipment ? 1 : Mathf.Max(1, amount), to);
                 // A give ends the recipient choice and clears the amount, returning to dropping.
@@ -302,7 +302,7 @@ namespace JustDropItems
             List<CharacterMaster> list = Recipients(owner);
             // IndexOf gives -1 when that player is gone, which clamps to the first player. Max(0,
             // ...) keeps the bounds valid for an empty list.
-            recipient = Mathf.Clamp(list.IndexOf(lastRecipient), 0, Mathf.Max(0, list.Count - 1));
+            recipientIndex = Mathf.Clamp(list.IndexOf(lastRecipient), 0, Mathf.Max(0, list.Count - 1));
         }
 
         /// <summary>Back out of the recipient choice, keep the selection.</summary>
@@ -382,7 +382,7 @@ namespace JustDropItems
                     text = Language.GetString(Tokens.PadNoPlayers);
                 else
                 {
-                    CharacterMaster to = all[Mathf.Clamp(recipient, 0, all.Count - 1)];
+                    CharacterMaster to = all[Mathf.Clamp(recipientIndex, 0, all.Count - 1)];
                     // Written every frame while giving, so toggling give on any slot starts at the
                     // player last shown.
                     lastRecipient = to;
