@@ -53,7 +53,7 @@ namespace JustDropItems
                 && shownMax == max && string.Equals(shownText, text)
                 && shownScale == Settings.popupScale.Value && shownOpacity == Settings.popupOpacity.Value
                 && shownSide == Settings.popupSide.Value && shownBreakdown == Settings.showBreakdown.Value
-                && (object)shownLanguage == Language.currentLanguage)
+                && shownLanguage == Language.currentLanguage)
             {
                 return true;
             }
@@ -238,7 +238,7 @@ namespace JustDropItems
             for (var i = 0; i < 4; i++)
             {
                 // The first three segments follow the stack's kind order; the fourth is the shared part.
-                var k = i < 3 ? (int)kinds[i] : 3;
+                var k = i < 3 ? (int)kinds[i] : (int)ItemKind.Shared;
                 // Example: want {3, 1, 0, 0} gives total 4, so the first kind is 200 * 3 / 4 = 150
                 // wide and the second is 50.
                 var width = BarWidth * want[k] / total;

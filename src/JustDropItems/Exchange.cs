@@ -595,22 +595,20 @@ namespace JustDropItems
                     return;
                 }
 
-                var target = recipient;
-
-                if (target.inventory.currentEquipmentIndex == EquipmentIndex.None)
+                if (recipient.inventory.currentEquipmentIndex == EquipmentIndex.None)
                 {
-                    target.inventory.SetEquipmentIndex(equipment, false);
+                    recipient.inventory.SetEquipmentIndex(equipment, false);
 
-                    if (marked) Recycling.MarkEquipment(target, equipment);
+                    if (marked) Recycling.MarkEquipment(recipient, equipment);
 
                     if (Settings.notify.Value)
-                        GenericPickupController.SendPickupMessage(target, new UniquePickup(pickupIndex));
+                        GenericPickupController.SendPickupMessage(recipient, new UniquePickup(pickupIndex));
                     return;
                 }
 
                 // Someone took the slot mid-air: the equipment falls where they are now.
-                Vector3 dropAt = ItemFlight.DropPoint(target.GetBody(), origin);
-                Queue(target, new UniquePickup(pickupIndex) { ignoreArtifactBasedPickupReplacements = true },
+                Vector3 dropAt = ItemFlight.DropPoint(recipient.GetBody(), origin);
+                Queue(recipient, new UniquePickup(pickupIndex) { ignoreArtifactBasedPickupReplacements = true },
                     Recycling.FlagFor(marked), false, dropAt, Vector3.up * 5f);
             });
 

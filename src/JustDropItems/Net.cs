@@ -248,10 +248,9 @@ namespace JustDropItems
 
             if (!TryParse(args.userArgs, out CharacterMaster owner, out Target target, out int index, out int amount)) return;
 
-            uint recipientId = 0;
-            // If this fails, the id stays 0 and the recipient resolves to null, which is passed on
+            // If this fails, the id is 0 and the recipient resolves to null, which is passed on
             // as is.
-            uint.TryParse(args.userArgs[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out recipientId);
+            uint.TryParse(args.userArgs[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out uint recipientId);
 
             Exchange.Give(args.sender, owner, target, index, amount, FindMaster(recipientId), Order(args.userArgs, 5));
         }
@@ -260,7 +259,7 @@ namespace JustDropItems
         {
             // Only 0 to 5 is a valid order; a missing, malformed or out-of-range value falls back
             // to the default.
-            return a.Count > i && int.TryParse(a[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int o) && o >= 0 && o <= 5
+            return a.Count > i && int.TryParse(a[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int o) && o >= 0 && o <= (int)KindOrder.TemporaryEtherealPermanent
                 ? (KindOrder)o : KindOrder.PermanentEtherealTemporary;
         }
 

@@ -332,9 +332,9 @@ namespace JustDropItems
             rules.allowAspects = (b2 & 128) != 0;
             rules.maxPerAction = (int)r.ReadPackedUInt32();
             uint count = r.ReadPackedUInt32();
-            for (uint i = 0; i < count; i++) rules.blockedItems.Add((ItemIndex)(int)r.ReadPackedUInt32());
+            for (uint i = 0; i < count; i++) rules.blockedItems.Add((ItemIndex)r.ReadPackedUInt32());
             count = r.ReadPackedUInt32();
-            for (uint i = 0; i < count; i++) rules.blockedEquipment.Add((EquipmentIndex)(int)r.ReadPackedUInt32());
+            for (uint i = 0; i < count; i++) rules.blockedEquipment.Add((EquipmentIndex)r.ReadPackedUInt32());
             return rules;
         }
 

@@ -149,12 +149,10 @@ namespace JustDropItems
 
         private StackModel Model(CharacterMaster owner)
         {
-            Inventory inventory = owner.inventory;
-            int index = Index;
             // Until the host's rules arrive, the model is built as if ethereal and temporary
             // stacks were allowed.
             Rules r = Net.HostRules ?? new Rules { allowEthereal = true, allowTemporary = true };
-            return StackModel.Of(inventory, (ItemIndex)index, r, Settings.barOrder.Value);
+            return StackModel.Of(owner.inventory, (ItemIndex)Index, r, Settings.barOrder.Value);
         }
 
         private int MaxAmount(StackModel model)
@@ -341,12 +339,12 @@ namespace JustDropItems
             // Eight bits per binding, six bindings in 48 bits. With padLess = B (1) and padMore =
             // X (2), the low two bytes read 0x0201. Each cast to long comes before its shift, so
             // the shifts by 32 and 40 do not wrap inside an int.
-            long packed = (int)Settings.padLess.Value
-                | (long)(int)Settings.padMore.Value << 8
-                | (long)(int)Settings.padDrop.Value << 16
-                | (long)(int)Settings.padDropAll.Value << 24
-                | (long)(int)Settings.padGive.Value << 32
-                | (long)(int)Settings.padCancel.Value << 40;
+            long packed = (long)Settings.padLess.Value
+                | (long)Settings.padMore.Value << 8
+                | (long)Settings.padDrop.Value << 16
+                | (long)Settings.padDropAll.Value << 24
+                | (long)Settings.padGive.Value << 32
+                | (long)Settings.padCancel.Value << 40;
             string lang = RoR2.Language.currentLanguageName;
             if (packed == hintButtons && lang == hintLanguage) return;
             hintButtons = packed;
